@@ -1,0 +1,178 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
+using Microsoft.Web.WebView2.Core;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading.Tasks;
+using Windows.UI.Popups;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+
+namespace PDFCompressor
+{
+    public partial class MainWindow : Window
+    {
+        private async void BtnModalPayCardClick(object sender, RoutedEventArgs e)
+        {
+            string key = _modalIntaSendKeyBox.Text.Trim();
+            string secret = _modalIntaSendSecretKeyBox.Text.Trim();
+            _intaSendService.SetKeys(key, secret);
+
+            _btnModalPayCard.IsEnabled = false;
+            _modalPaymentStatusText.Visibility = Visibility.Visible;
+            _modalPaymentStatusText.Text = "Opening IntaSend secure payment checkout in your browser...";
+
+            var (success, url, trackingId, errorMessage) = await _intaSendService.CreateWebCheckoutUrlAsync(500, "KES", null);
+
+            if (success && !string.IsNullOrEmpty(url))
+            {
+                // The URL stands in when the gateway returns no tracking id, so the verify step
+                // always has a value to check.
+                _pendingCheckoutTrackingId = trackingId ?? url;
+                await Windows.System.Launcher.LaunchUriAsync(new Uri(url));
+                _modalPaymentStatusText.Text = "💳 IntaSend payment page opened in browser. Complete checkout, then click 'Verify Completed Online Payment' below.";
+                _btnModalVerifyCard.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                _modalPaymentStatusText.Text = "❌ Payment Error: " + (errorMessage ?? "Could not connect to IntaSend gateway.");
+            }
+
+            // The button is re-enabled on both paths, so a failed attempt can be retried.
+            _btnModalPayCard.IsEnabled = true;
+        }
+
+        private async void BtnExportClick(object sender, RoutedEventArgs e)
+        {
+            // Export requires a finished output file on disk; without one the click does nothing.
+            if (string.IsNullOrEmpty(_lastExportPath) || !File.Exists(_lastExportPath)) return;
+
+            var savePicker = new FileSavePicker();
+            InitializePickerWindow(savePicker);
+            savePicker.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
+            savePicker.FileTypeChoices.Add("PDF Document", new System.Collections.Generic.List<string> { ".pdf" });
+            savePicker.SuggestedFileName = Path.GetFileName(_lastExportPath);
+
+            StorageFile file = await savePicker.PickSaveFileAsync();
+            if (file != null)
+            {
+                // Passing true overwrites the chosen file, since the picker has already confirmed
+                // any replacement with the user.
+                File.Copy(_lastExportPath, file.Path, true);
+                _outputFilePathText.Text = $"Export Location: {file.Path}";
+            }
+        }
+
+        private async Task ShowDialogAsync(string title, string message)
+        {
+            // There is nothing to show a dialog on before content is attached. Show errors, such
+            // as a dialog already being open, are swallowed.
+            var root = Content?.XamlRoot ?? _rootGrid?.XamlRoot;
+            if (root == null) return;
+            try
+            {
+                var dialog = new ContentDialog
+                {
+                    Title = title,
+                    Content = message,
+                    CloseButtonText = "OK",
+                    XamlRoot = root
+                };
+                await dialog.ShowAsync();
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    public static class AppProgram
+    {
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            // This handler runs for exceptions that escape every catch. The write is wrapped so
+            // logging cannot raise a second fault, and "crash.log" is relative to the current
+            // working directory.
+            AppDomain.CurrentDomain.UnhandledException += (s, e) =>
+            {
+                try { File.WriteAllText("crash.log", $"Unhandled AppDomain exception: {e.ExceptionObject}"); } catch { }
+            };
+
+            // Package.Current throws when the process has no package identity, so an exception is
+            // read as "unpackaged".
+            bool isPackaged = false;
+            try
+            {
+                isPackaged = Windows.ApplicationModel.Package.Current != null;
+            }
+            catch { }
+
+            bool dynamicBootStarted = false;
+            if (!isPackaged)
+            {
+                try
+                {
+                    // Bootstrap.Initialize runs only when the app is unpackaged, because a
+                    // packaged app gets the Windows App SDK runtime from its package identity. The
+                    // argument is the major/minor release being requested; a failure is swallowed
+                    // and startup goes on.
+                    Microsoft.Windows.ApplicationModel.DynamicDependency.Bootstrap.Initialize(0x00010006);
+                    dynamicBootStarted = true;
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            try
+            {
+                WinRT.ComWrappersSupport.InitializeComWrappers();
+                Application.Start((p) =>
+                {
+                    try
+                    {
+                        // The async handlers need a DispatcherQueue-backed synchronization context
+                        // on the UI thread so their continuations resume there. It has to be
+                        // installed before App is constructed.
+                        var context = new Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(
+                            Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread());
+                        System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+                        new App();
+                    }
+                    catch (Exception ex)
+                    {
+                        File.WriteAllText("crash.log", $"Exception in Application.Start: {ex}");
+                        throw;
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                File.WriteAllText("crash.log", $"Exception in Main: {ex}");
+                throw;
+            }
+            finally
+            {
+                // Shutdown is paired only with a successful Initialize, and it runs after
+                // Application.Start returns or throws.
+                if (dynamicBootStarted)
+                {
+                    try { Microsoft.Windows.ApplicationModel.DynamicDependency.Bootstrap.Shutdown(); } catch { }
+                }
+            }
+        }
+    }
+}
