@@ -791,6 +791,7 @@ namespace PDFCompressor
                     {
                         item.Status = FileCompressionStatus.Skipped;
                         item.StatusMessage = "Cancelled";
+                        _freeTier.RefundCredits(total - i);
                         break;
                     }
                     catch (Exception ex)

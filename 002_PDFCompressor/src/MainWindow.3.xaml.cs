@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using WinRT.Interop;
+using PDFCompressor.Models;
 using PDFCompressor.Services;
 using Windows.Storage.Pickers;
 
@@ -231,7 +232,7 @@ namespace PDFCompressor
 
             var exportButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
             _btnSaveAs = new Button { Content = "Save Prepared File As...", Style = (Microsoft.UI.Xaml.Style)Application.Current.Resources["AccentButtonStyle"] };
-            _btnSaveAs.Click += SaveAs_Click;
+            _btnSaveAs.Click += BtnExportClick;
             exportButtons.Children.Add(_btnSaveAs);
 
             _btnOpenOutputFolder = new Button { Content = "Open Output Folder" };

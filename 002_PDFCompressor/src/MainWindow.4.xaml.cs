@@ -60,7 +60,7 @@ namespace PDFCompressor
             // Add IntaSend Checkout buttons directly in main UI
             var checkoutLinksPanel = new StackPanel { Spacing = 6 };
             _btnModalPayCard = new Button { Content = "💳 Pay with Card / Online Checkout (Direct to IntaSend Account)", Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"], HorizontalAlignment = HorizontalAlignment.Stretch };
-            _btnModalPayCard.Click += PayWithCard_Click;
+            _btnModalPayCard.Click += BtnModalPayCardClick;
             checkoutLinksPanel.Children.Add(_btnModalPayCard);
 
             _btnModalVerifyCard = new Button { Content = "🔄 Verify Completed Online Payment", Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -133,7 +133,7 @@ namespace PDFCompressor
                 _upgradeModalOverlay!.Visibility = Visibility.Collapsed;
                 _modalPaymentStatusText.Visibility = Visibility.Collapsed;
                 _btnModalVerifyCard.Visibility = Visibility.Collapsed;
-                await ShowMessageDialog("✓ Payment Verified!", "Thank you! Your IntaSend payment has been verified. SubmitReady PDF Premium is now active!");
+                await ShowDialogAsync("✓ Payment Verified!", "Thank you! Your IntaSend payment has been verified. SubmitReady PDF Premium is now active!");
             }
             else
             {
@@ -173,7 +173,7 @@ namespace PDFCompressor
                     _freeTier.IsPro = true;
                     _upgradeModalOverlay!.Visibility = Visibility.Collapsed;
                     _modalPaymentStatusText.Visibility = Visibility.Collapsed;
-                    await ShowMessageDialog("✓ Payment Verified!", "M-Pesa payment confirmed by IntaSend! SubmitReady PDF Premium is now active!");
+                    await ShowDialogAsync("✓ Payment Verified!", "M-Pesa payment confirmed by IntaSend! SubmitReady PDF Premium is now active!");
                 }
                 else
                 {
@@ -222,7 +222,7 @@ namespace PDFCompressor
                 _freeTier.IsPro = true;
                 _upgradeModalOverlay!.Visibility = Visibility.Collapsed;
                 _modalPaymentStatusText!.Visibility = Visibility.Collapsed;
-                await ShowMessageDialog("✓ License Activated", "SubmitReady PDF Premium activated successfully via License Key!");
+                await ShowDialogAsync("✓ License Activated", "SubmitReady PDF Premium activated successfully via License Key!");
             }
             else
             {
@@ -257,9 +257,10 @@ namespace PDFCompressor
         private void StartWizardMode(int presetIndex, bool singleFileOnly, WorkflowMode mode)
         {
             _activeWorkflowMode = mode;
+            _singleFileOnly = singleFileOnly;
             if (!_freeTier.IsPro)
             {
-                if (mode == WorkflowMode.SinglePdfCompress && !_freeTier.CanRunSingleCompress())
+                if (mode == WorkflowMode.SingleCompress && !_freeTier.CanRunSingleCompress())
                 {
                     ShowUpgradeModal("🔒 You have used your 3 free single PDF compressions for this month. Upgrade to Premium for unlimited compressions.");
                     return;

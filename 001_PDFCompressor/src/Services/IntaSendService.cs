@@ -29,7 +29,7 @@ public class IntaSendService
         _publicKey = string.IsNullOrWhiteSpace(publicKey) ? DefaultPublicKey : publicKey;
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri(BaseApiUrl),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("INTASEND_API_URL") ?? BaseApiUrl),
             Timeout = TimeSpan.FromSeconds(30)
         };
     }

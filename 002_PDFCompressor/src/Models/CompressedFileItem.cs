@@ -36,9 +36,10 @@ namespace PDFCompressor.Models
                     _status = value;
                     OnPropertyChanged();
                     // StatusDisplay depends on Status, and so do the Completed checks in
-                    // CompressedSizeDisplay and SavingsDisplay. This setter raises only
-                    // StatusDisplay.
+                    // CompressedSizeDisplay and SavingsDisplay, so all three are raised.
                     OnPropertyChanged(nameof(StatusDisplay));
+                    OnPropertyChanged(nameof(CompressedSizeDisplay));
+                    OnPropertyChanged(nameof(SavingsDisplay));
                 }
             }
         }

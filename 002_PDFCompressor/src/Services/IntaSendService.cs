@@ -11,15 +11,6 @@ using System.Threading.Tasks;
 
 namespace PDFCompressor.Services
 {
-    public class StkPushResult
-    {
-        public bool Success { get; set; }
-        public string? InvoiceId { get; set; }
-        public string? State { get; set; }
-        public string? Message { get; set; }
-        public string? ErrorMessage { get; set; }
-    }
-
     public class PaymentStatusResult
     {
         public string State { get; set; } = "PENDING";
@@ -68,7 +59,7 @@ namespace PDFCompressor.Services
             bool isTestKey = _publicKey.StartsWith("ISPubKey_test_", StringComparison.OrdinalIgnoreCase) ||
                              _secretKey.Contains("_test_", StringComparison.OrdinalIgnoreCase);
 
-            string baseUrl = isTestKey ? SandboxBaseUrl : LiveBaseUrl;
+            string baseUrl = Environment.GetEnvironmentVariable("INTASEND_API_URL") ?? (isTestKey ? SandboxBaseUrl : LiveBaseUrl);
 
             _httpClient = new HttpClient
             {

@@ -1,0 +1,11 @@
+namespace PDFCompressor.Models
+{
+    public enum FileCompressionStatus
+    {
+        Pending,
+        Compressing,
+        Completed,
+        Skipped,
+        Failed
+    }
+}

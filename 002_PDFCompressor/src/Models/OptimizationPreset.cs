@@ -1,0 +1,11 @@
+namespace PDFCompressor.Models
+{
+    public enum OptimizationPreset
+    {
+        SmallestFile,
+        Balanced,
+        BestReadability,
+        ScannedDoc,
+        Custom
+    }
+}
