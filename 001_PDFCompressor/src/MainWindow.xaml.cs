@@ -732,7 +732,8 @@ namespace PDFCompressor
             
             string customOutDir = _radioCustomFolder.IsChecked == true ? _customFolderPath : string.Empty;
             
-            int total = _fileQueue.Count;
+            var pendingFiles = _fileQueue.Where(f => f.Status == FileCompressionStatus.Pending).ToList();
+            int total = pendingFiles.Count;
             int completedCount = 0;
             int failedCount = 0;
             long totalOriginalBytes = 0;
@@ -749,7 +750,7 @@ namespace PDFCompressor
                         break;
                     }
 
-                    var item = _fileQueue[i];
+                    var item = pendingFiles[i];
                     item.Status = FileCompressionStatus.Compressing;
                     
                     _overallProgressText.Text = $"Compressing ({i + 1}/{total}): {item.FileName}...";
@@ -1001,6 +1002,7 @@ namespace PDFCompressor
                 if (paymentSuccess)
                 {
                     _freeTier.IsPro = true;
+                    unlockCheckBox.IsChecked = true;
                     statusText.Foreground = new SolidColorBrush(Microsoft.UI.Colors.Green);
                     statusText.Text = "Payment successful! Pro Unlocked successfully.";
                     await Task.Delay(1500);

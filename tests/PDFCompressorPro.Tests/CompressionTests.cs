@@ -5,6 +5,8 @@ using System.Threading;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PDFCompressor.Services;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace PDFCompressor.Tests
@@ -56,6 +58,22 @@ namespace PDFCompressor.Tests
 
             Assert.Equal(1, result.ImagesProcessed);
             Assert.Equal(("/DCTDecode", 2000, 1500), Images(output).Single());
+        }
+
+        [Fact]
+        public void FlatFlateImageIsKeptWhenJpegIsLargerThanItsStoredStream()
+        {
+            using var temp = new TempFolder();
+            string input = temp.MakeImagePdf("flat.pdf", (w, h) => new Image<Rgb24>(w, h, new Rgb24(200, 220, 240)), (1600, 1200, false));
+            string output = temp.File("flat_compressed.pdf");
+            // The High Quality button's settings in MainWindow.
+            var options = new CompressionOptions { Quality = 80, DownsamplePreset = ImageDownsamplePreset.None };
+
+            var result = new PdfCompressionService().Compress(input, output, options);
+
+            Assert.Equal(0, result.ImagesProcessed);
+            Assert.Equal(1, result.ImagesSkipped);
+            Assert.Equal(("/FlateDecode", 1600, 1200), Images(output).Single());
         }
 
         [Fact]

@@ -38,12 +38,14 @@ namespace PDFCompressor.Tests
         }
 
         /// <summary>One page per image: a PNG becomes a Flate RGB image, a JPEG stays DCT.</summary>
-        public string MakeImagePdf(string name, params (int Width, int Height, bool Jpeg)[] images)
+        public string MakeImagePdf(string name, params (int Width, int Height, bool Jpeg)[] images) => MakeImagePdf(name, NoiseImage, images);
+
+        public string MakeImagePdf(string name, Func<int, int, Image<Rgb24>> makeImage, params (int Width, int Height, bool Jpeg)[] images)
         {
             using var document = new PdfDocument();
             foreach (var (width, height, jpeg) in images)
             {
-                using var image = NoiseImage(width, height);
+                using var image = makeImage(width, height);
                 var stream = new MemoryStream();
                 if (jpeg) image.Save(stream, new JpegEncoder { Quality = 95 });
                 else image.Save(stream, new PngEncoder());

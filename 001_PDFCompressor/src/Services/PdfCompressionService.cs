@@ -194,7 +194,7 @@ public class PdfCompressionService
 
             // Only replace if the new encoding is smaller than the original
             // or if we had to resize it (downsampling overrides size rule as it reduces memory footprint)
-            if (!wasResized && newBytes.Length >= rawBytes.Length)
+            if (!wasResized && newBytes.Length >= xObject.Stream.Value.Length)
             {
                 return false;
             }
