@@ -287,9 +287,14 @@ namespace PDFCompressor
             _btnWizardBack.Click += (s, e) => NavigateWizardStep(_currentWizardStep - 1);
 
             _btnWizardNext = new Button { Content = "Next Step ►", Style = (Microsoft.UI.Xaml.Style)Application.Current.Resources["AccentButtonStyle"] };
-            // Same as Back: the next index is computed blindly from _currentWizardStep, and range
-            // handling belongs to NavigateWizardStep.
-            _btnWizardNext.Click += (s, e) => NavigateWizardStep(_currentWizardStep + 1);
+            // Steps 1 and 2 move on; on step 3 ("Run & Validate") it runs the optimization, which opens
+            // step 4 when it ends; on step 4 ("Done") it returns to the main page.
+            _btnWizardNext.Click += (s, e) =>
+            {
+                if (_currentWizardStep == 3) RunOptimization_Click(s, e);
+                else if (_currentWizardStep == 4) SwitchToHomeView();
+                else NavigateWizardStep(_currentWizardStep + 1);
+            };
 
             navButtons.Children.Add(_btnWizardBack);
             navButtons.Children.Add(_btnWizardNext);

@@ -38,6 +38,7 @@ namespace PDFCompressor
         private static readonly long[] TargetSizeOptions = { 500 * 1024, 1024 * 1024, 2 * 1024 * 1024, 5 * 1024 * 1024 };
         private static readonly int[] MaxPagesOptions = { 0, 3, 5, 10, 20 };
         private static readonly string[] SupportedExtensions = { ".pdf", ".jpg", ".jpeg", ".png", ".webp", ".bmp" };
+        private const string SingleDocumentUpgradeMessage = "🔒 Compress One PDF takes a single document. Batch processing of several files requires Premium, or use Prepare Multiple Documents.";
 
         private readonly PdfCompressionService _compressionService = new();
         private readonly FreeTierTracker _freeTier = new();
@@ -296,7 +297,7 @@ namespace PDFCompressor
                 // The single-file workflow takes one document; more is batch processing.
                 if (_singleFileOnly && !_freeTier.IsBatchProcessingAllowed(_sourceFiles.Count + 1))
                 {
-                    ShowUpgradeModal("🔒 Compress One PDF takes a single document. Batch processing of several files requires Premium, or use Prepare Multiple Documents.");
+                    ShowUpgradeModal(SingleDocumentUpgradeMessage);
                     return;
                 }
 
@@ -438,6 +439,13 @@ namespace PDFCompressor
                 return;
             }
 
+            // Documents added in another workflow stay in Step 2, so the one-document rule is checked again here.
+            if (_singleFileOnly && !_freeTier.IsBatchProcessingAllowed(_sourceFiles.Count))
+            {
+                ShowUpgradeModal(SingleDocumentUpgradeMessage);
+                return;
+            }
+
             bool canRun = _activeWorkflowMode switch
             {
                 WorkflowMode.SingleCompress => _freeTier.CanRunSingleCompress(),
@@ -466,7 +474,7 @@ namespace PDFCompressor
 
             _cts = new CancellationTokenSource();
             var token = _cts.Token;
-            _btnRunOptimization.IsEnabled = false;
+            _btnRunOptimization.IsEnabled = _btnWizardNext.IsEnabled = false;
             _btnCancelOptimization.Visibility = Visibility.Visible;
             _optimizeProgressBar.Value = 0;
             _optimizeProgressBar.Visibility = Visibility.Visible;
@@ -478,6 +486,8 @@ namespace PDFCompressor
                 var result = await Task.Run(() => _compressionService.PrepareAndCompressDocument(pages, outputPath, options, token, progress));
                 _lastExportPath = result.OutputPath;
                 var report = _compressionService.ValidateFinalPdf(result.OutputPath, options.TargetMaxSizeBytes, maxPages, requestedFilename);
+                // ValidateFinalPdf opens the file without its password, so a protected file's pages are counted by the run itself.
+                if (!string.IsNullOrEmpty(options.UserPassword)) report.ActualPageCount = result.TotalPages;
                 ShowValidationChecklist(report, !string.IsNullOrEmpty(options.UserPassword));
 
                 _ = _activeWorkflowMode switch
@@ -502,7 +512,7 @@ namespace PDFCompressor
             }
             finally
             {
-                _btnRunOptimization.IsEnabled = true;
+                _btnRunOptimization.IsEnabled = _btnWizardNext.IsEnabled = true;
                 _btnCancelOptimization.Visibility = Visibility.Collapsed;
                 _optimizeProgressBar.Visibility = Visibility.Collapsed;
             }
