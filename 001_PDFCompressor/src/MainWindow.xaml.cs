@@ -762,6 +762,9 @@ namespace PDFCompressor
                     {
                         string baseName = Path.GetFileNameWithoutExtension(item.FilePath);
                         outputPath = Path.Combine(customOutDir, $"{baseName}_compressed.pdf");
+                        // A file named like another queued file gets a numbered output, so neither result is overwritten.
+                        for (int n = 2; _fileQueue.Any(f => f != item && f.OutputPath.Equals(outputPath, StringComparison.OrdinalIgnoreCase)); n++)
+                            outputPath = Path.Combine(customOutDir, $"{baseName}_compressed ({n}).pdf");
                     }
                     else
                     {

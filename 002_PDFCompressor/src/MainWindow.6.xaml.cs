@@ -485,9 +485,7 @@ namespace PDFCompressor
             {
                 var result = await Task.Run(() => _compressionService.PrepareAndCompressDocument(pages, outputPath, options, token, progress));
                 _lastExportPath = result.OutputPath;
-                var report = _compressionService.ValidateFinalPdf(result.OutputPath, options.TargetMaxSizeBytes, maxPages, requestedFilename);
-                // ValidateFinalPdf opens the file without its password, so a protected file's pages are counted by the run itself.
-                if (!string.IsNullOrEmpty(options.UserPassword)) report.ActualPageCount = result.TotalPages;
+                var report = _compressionService.ValidateFinalPdf(result.OutputPath, options.TargetMaxSizeBytes, maxPages, requestedFilename, options.UserPassword);
                 ShowValidationChecklist(report, !string.IsNullOrEmpty(options.UserPassword));
 
                 _ = _activeWorkflowMode switch
@@ -527,8 +525,8 @@ namespace PDFCompressor
                 (report.MaxAllowedPages == 0 || report.ActualPageCount <= report.MaxAllowedPages,
                     report.MaxAllowedPages == 0 ? $"{report.ActualPageCount} page(s), no page limit" : $"{report.ActualPageCount} page(s) (limit {report.MaxAllowedPages})"),
                 (report.IsPdfFormatValid, "PDF format (.pdf)"),
-                // A password-protected file cannot be opened without its password.
-                (report.CanFileOpen || passwordProtected, passwordProtected ? "Password protected: opens with your password" : "File opens without errors"),
+                // A password-protected file is opened with its password.
+                (report.CanFileOpen, passwordProtected ? "Password protected: opens with your password" : "File opens without errors"),
                 (report.IsFilenameValid, report.IsFilenameValid ? $"Filename {report.CleanedFilename}" : $"Filename \"{report.RequestedFilename}\" saved as {report.CleanedFilename}")
             };
 

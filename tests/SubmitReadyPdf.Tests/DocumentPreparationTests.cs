@@ -86,7 +86,9 @@ namespace PDFCompressor.Tests
             var pages = _service.ExtractPagesFromSources(new[] { new DocumentSourceItem { FilePath = photo, SourceType = DocumentSourceType.Image } });
             string output = temp.File("Protected.pdf");
 
-            _service.PrepareAndCompressDocument(pages, output, new TargetCompressionOptions { UserPassword = "s3cret" });
+            var result = _service.PrepareAndCompressDocument(pages, output, new TargetCompressionOptions { UserPassword = "s3cret" });
+            Assert.True(result.ValidationReport.CanFileOpen);
+            Assert.Equal(1, result.ValidationReport.ActualPageCount);
 
             Assert.ThrowsAny<Exception>(() => PdfReader.Open(output, PdfDocumentOpenMode.Import).Dispose());
             using var document = PdfReader.Open(output, "s3cret", PdfDocumentOpenMode.Import);

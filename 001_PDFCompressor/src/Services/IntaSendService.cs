@@ -236,7 +236,7 @@ public class IntaSendService
             if (root.TryGetProperty("message", out var message)) return message.GetString();
             if (root.TryGetProperty("errors", out var errors)) return errors.ToString();
         }
-        catch { }
+        catch { return null; }
         return json;
     }
 }

@@ -73,7 +73,7 @@ namespace PDFCompressor.Services
         {
             string cleanPhone = CleanPhoneNumber(phoneNumber);
             
-            if (string.IsNullOrWhiteSpace(cleanPhone))
+            if (string.IsNullOrWhiteSpace(cleanPhone) || cleanPhone.Length != 12)
             {
                 return new StkPushResult
                 {
@@ -358,7 +358,7 @@ namespace PDFCompressor.Services
                     }
                 }
             }
-            catch { }
+            catch { return null; }
             return json;
         }
 

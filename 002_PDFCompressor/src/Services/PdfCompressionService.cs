@@ -171,7 +171,7 @@ namespace PDFCompressor.Services
                 }
 
                 // 4. Run final validation
-                result.ValidationReport = ValidateFinalPdf(outputPath, options.TargetMaxSizeBytes, 0, Path.GetFileName(outputPath));
+                result.ValidationReport = ValidateFinalPdf(outputPath, options.TargetMaxSizeBytes, 0, Path.GetFileName(outputPath), options.UserPassword);
 
                 return result;
             }
@@ -483,7 +483,7 @@ namespace PDFCompressor.Services
                         byte[] compressedBytes = memOut.ToArray();
 
                         // Only replace if smaller or modified
-                        if (!modified && compressedBytes.Length >= rawBytes.Length)
+                        if (!modified && compressedBytes.Length >= xObject.Stream.Value.Length)
                         {
                             return false;
                         }
@@ -636,7 +636,7 @@ namespace PDFCompressor.Services
             }
         }
 
-        public ValidationReport ValidateFinalPdf(string outputPath, long targetSizeBytes, int maxPages, string requestedFilename)
+        public ValidationReport ValidateFinalPdf(string outputPath, long targetSizeBytes, int maxPages, string requestedFilename, string password = "")
         {
             var report = new ValidationReport
             {
@@ -665,7 +665,7 @@ namespace PDFCompressor.Services
 
             try
             {
-                using (var document = PdfReader.Open(outputPath, PdfDocumentOpenMode.Import))
+                using (var document = PdfReader.Open(outputPath, password, PdfDocumentOpenMode.Import))
                 {
                     report.CanFileOpen = true;
                     report.ActualPageCount = document.PageCount;
