@@ -1,14 +1,6 @@
-using System.IO;
-using Microsoft.UI;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Navigation;
-using Microsoft.UI.Xaml.Controls.Primitives;
-using WinRT.Interop;
 using PDFCompressor.Models;
-using PDFCompressor.Services;
-using Windows.Storage.Pickers;
 
 namespace PDFCompressor
 {

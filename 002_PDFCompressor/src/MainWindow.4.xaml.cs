@@ -1,28 +1,9 @@
-using PDFCompressor.Services;
-using System;
-using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
-using Windows.Graphics.Imaging;
 using Microsoft.UI.Text;
-using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
-using Windows.Storage;
-using WinRT.Interop;
-using Windows.UI;
-using System.Text.Json;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Processing;
-using SixLabors.ImageSharp.Metadata;
 using System.Threading;
-using SixLabors.ImageSharp.Formats.Jpeg;
-using SixLabors.ImageSharp.Formats.Png;
-using Microsoft.UI.Xaml.Shapes;
 
 namespace PDFCompressor
 {
