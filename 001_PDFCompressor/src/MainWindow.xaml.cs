@@ -567,9 +567,7 @@ namespace PDFCompressor
             }
             else
             {
-                int rem = _freeTier.RemainingToday();
-                int lim = 3;
-                _statusBadgeText.Text = $"Free: {rem}/{lim} Left Today";
+                _statusBadgeText.Text = $"Free: {_freeTier.RemainingToday()}/{FreeTierTracker.DailyFreeLimit} Left Today";
                 _statusBadgeBorder.Background = (Brush)Application.Current.Resources["AccentFillColorDefaultBrush"];
                 _proToggleButton.Content = "Upgrade to Pro";
                 _proToggleButton.IsEnabled = true;

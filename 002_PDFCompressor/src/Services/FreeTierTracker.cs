@@ -154,7 +154,7 @@ namespace PDFCompressor.Services
             int multiple = MultiplePrepRemaining();
             int portal = PortalWizardRemaining();
 
-            return $"Free: Single PDF ({single}/3) | Multiple Docs ({multiple}/1) | Portal Wizard ({portal}/1)";
+            return $"Free: Single PDF ({single}/{SingleCompressLimit}) | Multiple Docs ({multiple}/{MultiplePrepLimit}) | Portal Wizard ({portal}/{PortalWizardLimit})";
         }
 
         private void ResetIfNewMonth()

@@ -10,7 +10,7 @@ namespace PDFCompressor.Services
         public string UserPassword { get; set; } = string.Empty;
         public string OwnerPassword { get; set; } = string.Empty;
 
-        // Used when preset is Manual
+        // Used when preset is Custom
         public int ManualQuality { get; set; } = 60;
         public int ManualMaxDimension { get; set; } = 1500;
     }
